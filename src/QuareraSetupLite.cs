@@ -48,7 +48,7 @@ static class QuareraSetupLite
         {
             try
             {
-                Process.Start(new ProcessStartInfo(Path.Combine(InstallDir, "卸载破军AI.cmd"))
+                Process.Start(new ProcessStartInfo(Path.Combine(InstallDir, "卸载" + AppName + ".cmd"))
                 { UseShellExecute = true, WorkingDirectory = InstallDir });
             }
             catch { }

@@ -207,7 +207,7 @@ static class QuareraSetupLite
         t.Start();
     }
 
-    static void Hide(string file, string args)
+    static void RunHidden(string file, string args)
     {
         try
         {
@@ -227,12 +227,12 @@ static class QuareraSetupLite
     // 先把可能占着旧版本的进程关掉
     static void KillRunning(string dir)
     {
-        Hide("taskkill.exe", "/f /im \"" + AppExe + "\"");
+        RunHidden("taskkill.exe", "/f /im \"" + AppExe + "\"");
         // Single quotes are doubled so the path stays inside the PowerShell single-quoted literal.
         // The -like filter with dir\* stops only node processes whose executable lies under the
         // install folder; other node processes keep running.
         string ps = "Get-Process node -ErrorAction SilentlyContinue | Where-Object { $_.Path -like '" + dir.Replace("'", "''") + "\\*' } | Stop-Process -Force -ErrorAction SilentlyContinue";
-        Hide("powershell.exe", "-NoProfile -WindowStyle Hidden -Command \"" + ps + "\"");
+        RunHidden("powershell.exe", "-NoProfile -WindowStyle Hidden -Command \"" + ps + "\"");
         // This short pause gives the killed processes time to release their file handles before
         // the folder is deleted.
         Thread.Sleep(600);

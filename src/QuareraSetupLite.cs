@@ -345,7 +345,7 @@ static class QuareraSetupLite
     {
         string dirQ = dir.Replace("'", "''");
         // Quoting matches KillRunning, so the same node processes are matched at uninstall.
-        string likeQ = "'" + dir.Replace("'", "''") + "\\*'";
+        string likeQ = "'" + dirQ + "\\*'";
         StringBuilder cmd = new StringBuilder();
         cmd.AppendLine("@echo off");
         cmd.AppendLine("setlocal");
